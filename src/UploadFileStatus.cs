@@ -1,0 +1,16 @@
+using System.Windows.Forms;
+
+namespace EmailToCloudStorage
+{
+    internal enum UploadFileStatus
+    {
+        NotStart = -1,
+        Success,
+        Uploading,
+        NoClient,
+        UploadFailed,
+        BufferTooSmall,
+        Failed,
+        FailedConnection
+    }
+}

@@ -1,0 +1,11 @@
+namespace EmailToCloudStorage
+{
+    class UserHelper
+    {
+        public static bool IsUserLogin(string userName)
+        {
+            return true;
+        }
+
+    }
+}
