@@ -19,7 +19,6 @@ using NetOffice;
 using OfficeApi = NetOffice.OfficeApi;
 using OutlookApi = NetOffice.OutlookApi;
 using NetOffice.Tools;
-using NetOffice.OfficeApi.Enums;
 using NetOffice.OutlookApi.Enums;
 
 
@@ -810,7 +809,7 @@ namespace EmailToCloudStorage
             foreach (string p in fileNames)
             {
                 UploadFileResult r = TallanorClientHelper.UploadFile(p);
-                string[] filenames = p.Split(new char[] { '\\' });
+                string[] filenames = p.Replace('/', '\\').Split('\\');
 
                 Attachment += "<td><table ><tr><td  style='padding:10px;padding-left:20px; padding-right:20px;border:1px solid #d0d0d0;-moz-box-shadow: 0 0 5px #ccc;-webkit-box-shadow: 0 0 5px#ccc;box-shadow: 0 0 5px #ccc;'><div style=' width:212px; height:30px;'>";
                 Attachment += "<table><tr><td width='32px' style='padding-right:10px;'><img width='24px' height='24px' src='http://images.example/webui/image-gray/folder1.png'/></td>";
@@ -860,7 +859,7 @@ namespace EmailToCloudStorage
             foreach (string p in fileNames)
             {
                 UploadFileResult r = TallanorClientHelper.UploadFile(p);
-                string[] filenames = p.Split(new char[] { '\\' });
+                string[] filenames = p.Replace('/', '\\').Split('\\');
                 string fileClass = SuffixMap.GetFileClass(filenames[filenames.Length - 1]);
                 Attachment += "<td><table style='display:inline;'><tr><td  style=' padding:10px;padding-left:10px; padding-right:10px;border:1px solid #d0d0d0;-moz-box-shadow: 0 0 5px #ccc;-webkit-box-shadow: 0 0 5px#ccc;box-shadow: 0 0 5px #ccc;'><div style='width:212px; height:30px;padding-left:10px;'>";
                 Attachment += "(uploading)";

@@ -1,0 +1,8 @@
+namespace EmailToCloudStorage
+{
+    class UploadFileResult
+    {
+        public UploadFileStatus FileUploadStatus;
+        public string Link;
+    }
+}
