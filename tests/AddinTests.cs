@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -90,7 +91,11 @@ public class AddinTests : IDisposable
 
     static void Press(Form dialog, string text)
     {
-        Find<Button>(dialog, b => b.Text == text).PerformClick();
+        Button button = Find<Button>(dialog, b => b.Text == text);
+        if (button != null)
+            button.PerformClick();
+        else
+            dialog.Close();
     }
 
     // Adds a file as Outlook does, answering the add-in's prompt with Yes.
@@ -142,5 +147,192 @@ public class AddinTests : IDisposable
         Assert.Equal(true, host.Callback("autoConvert", "getPressed"));
         Assert.Equal("Tallanor Outlook Plugin Enabled", host.Callback("autoConvert", "getDescription"));
         Assert.Equal(true, host.Callback("btnAddFile", "getVisible"));
+    }
+
+    [Fact]
+    public void J3_auto_convert_off_hides_buttons_and_leaves_attachments_and_outbox_alone()
+    {
+        MailItem held = Start("held");
+        AttachThroughCloud(held, File("held.png", 10));
+        held.Send();
+        List<string> invalidated = new List<string>();
+        host.Invalidated += invalidated.Add;
+
+        host.Click("autoConvert");
+
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Tallanor\\OutlookPlugin"))
+            Assert.Equal("0", key.GetValue("autoconvert"));
+        Assert.Equal(new[] { "autoConvert", "btnAddFile", "btnAddFolder", "btnRequestFile" }, invalidated);
+        Assert.Equal("Enable", host.Callback("autoConvert", "getLabel"));
+        foreach (string id in new[] { "btnAddFile", "btnAddFolder", "btnRequestFile" })
+            Assert.Equal(false, host.Callback(id, "getVisible"));
+        MailItem mail = host.NewMail("plain attachment");
+        bool prompted = false;
+        using (Answer(dialog => { prompted = true; Press(dialog, "No"); }))
+            mail.Attachments.Add(File("plain.png", 10));
+        Assert.False(prompted);
+        Assert.Single(mail.Attachments);
+        Assert.Equal("", mail.HTMLBody);
+        Thread.Sleep(6000);
+        Assert.Contains(held, host.Folder(OlDefaultFolders.olFolderOutbox));
+
+        host.Click("autoConvert");
+        Assert.True(Wait(() => host.Folder(OlDefaultFolders.olFolderSentMail).Contains(held)));
+    }
+
+    [Fact]
+    public void J4_attach_files_uploads_each_and_inserts_a_card_per_file()
+    {
+        MailItem mail = Start("files");
+        string picture = File("pic.png", 10), document = File("report.pdf", 10);
+
+        using (Answer(dialog =>
+        {
+            Find<ComboBox>(dialog, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = "\"" + picture + "\" \"" + document + "\"";
+            Press(dialog, "Open");
+        }))
+            host.Click("btnAddFile");
+
+        Assert.Contains("{uploading:pic.png}", mail.HTMLBody);
+        Assert.Contains("[uploading:report.pdf]", mail.HTMLBody);
+        Assert.Contains("<a href='file://" + picture + "-gladabc789'>pic.png</a>", mail.HTMLBody);
+        Assert.Contains("<a href='file://" + document + "-gladabc789'>report.pdf</a>", mail.HTMLBody);
+        Assert.Equal(2, Directory.GetFiles(store).Length);
+    }
+
+    [Fact]
+    public void J5_attach_folder_uploads_it_and_inserts_a_folder_card()
+    {
+        MailItem mail = Start("folder");
+        string folder = Path.GetDirectoryName(File("album/pic.png", 10));
+
+        using (Answer(dialog =>
+        {
+            TreeView tree = Find<TreeView>(dialog, t => true);
+            // Mono's folder dialog keeps the path chosen in its tree on the dialog itself.
+            ((FolderBrowserDialog)tree.GetType().GetField("parentDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tree)).SelectedPath = folder;
+            Press(dialog, "OK");
+        }))
+            host.Click("btnAddFolder");
+
+        Assert.Contains("folder1.png", mail.HTMLBody);
+        Assert.Contains("<a href='file://" + folder + "-gladabc789'>album</a>", mail.HTMLBody);
+        Assert.Single(Directory.GetFiles(Directory.GetDirectories(store).Single()), f => Path.GetFileName(f) == "pic.png");
+    }
+
+    [Fact]
+    public void J6_request_files_hands_password_and_expiration_to_the_client()
+    {
+        MailItem mail = Start("request");
+        using (Answer(dialog => Press(dialog, "Cancel")))
+            host.Click("btnRequestFile");
+        Assert.Equal("", mail.HTMLBody);
+
+        using (Answer(dialog =>
+        {
+            Find<TextBox>(dialog, t => true).Text = "s3cret";
+            Find<DateTimePicker>(dialog, d => true).Value = new DateTime(2030, 5, 17);
+            Press(dialog, "OK");
+        }))
+            host.Click("btnRequestFile");
+
+        string request = Directory.GetFiles(store).Single();
+        Assert.Equal("s3cret\n2030-05-17", System.IO.File.ReadAllText(request));
+        Assert.Contains("<a target='_blank' href='http://cloud.example/upload.dn?id=" + Path.GetFileName(request).Substring(8) + "'>Click to upload files</a>", mail.HTMLBody);
+    }
+
+    [Fact]
+    public void J7_about_box_shows_product_and_version()
+    {
+        Start("about");
+        string shown = null;
+        using (Answer(dialog =>
+        {
+            shown = Find<Label>(dialog, l => true).Text;
+            Press(dialog, "OK");
+        }))
+            host.Click("btnHomeAbout");
+        Assert.Equal("EmailToCloudStorage 1.0.0.0", shown);
+    }
+
+    [Fact]
+    public void J8_an_attachment_over_the_size_floor_becomes_a_link_card()
+    {
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Tallanor"))
+            key.SetValue("OutlookSize", 1);
+        MailItem mail = Start("convert");
+        bool prompted = false;
+        using (Answer(dialog => { prompted = true; Press(dialog, "No"); }))
+            mail.Attachments.Add(File("small.txt", 1000));
+        Assert.False(prompted);
+
+        AttachThroughCloud(mail, File("large.txt", 1024));
+
+        Assert.Equal(new[] { "small.txt" }, mail.Attachments.Select(a => a.FileName));
+        Assert.Contains("[uploading:large.txt]", mail.HTMLBody);
+        Assert.Contains("large.txt-gladabc789", mail.HTMLBody);
+        Assert.DoesNotContain("small.txt", mail.HTMLBody);
+    }
+
+    [Fact]
+    public void J9_a_mail_with_pending_uploads_is_held_in_the_outbox()
+    {
+        MailItem mail = Start("pending");
+        AttachThroughCloud(mail, File("pic.png", 10));
+
+        mail.Send();
+
+        Assert.Contains(mail, host.Folder(OlDefaultFolders.olFolderOutbox));
+        Assert.True(mail.DeferredDeliveryTime > DateTime.Now.AddDays(300));
+    }
+
+    [Fact]
+    public void J10_the_outbox_sends_a_mail_once_its_links_are_ready()
+    {
+        MailItem ready = Start("ready");
+        AttachThroughCloud(ready, File("pic.png", 10));
+        AttachThroughCloud(ready, File("report.pdf", 10));
+        MailItem failed = host.NewMail("failed");
+        AttachThroughCloud(failed, File("gone.txt", 10));
+        System.IO.File.Delete(Path.Combine(files, "gone.txt"));
+        ready.Send();
+        failed.Send();
+
+        Assert.True(Wait(() => host.Folder(OlDefaultFolders.olFolderSentMail).Contains(ready)));
+
+        string[] links = ready.HTMLBody.Split('\'').Where(s => s.StartsWith("http://cloud.example/")).ToArray();
+        Assert.Equal(4, links.Length);
+        Assert.Contains(links, l => l.StartsWith("http://cloud.example/thumb.dn?id=") && l.EndsWith("&w=192&h=192"));
+        Assert.Contains(links, l => l.StartsWith("http://cloud.example/view.dn?id=") && l.EndsWith("&f=report.pdf"));
+        Assert.Equal(2, links.Count(l => l.StartsWith("http://cloud.example/download.dn?id=")));
+        Assert.DoesNotContain("uploading:", ready.HTMLBody);
+        Assert.Contains(failed, host.Folder(OlDefaultFolders.olFolderOutbox));
+    }
+
+    [Fact]
+    public void J11_without_the_client_the_buttons_say_so_and_do_nothing()
+    {
+        Environment.SetEnvironmentVariable("TALLANOR_STORE", Path.Combine(files, "missing"));
+        MailItem mail = Start("no client");
+        Assert.Equal("Client Stopped", host.Callback("groupComposeItem", "getLabel"));
+        Assert.Equal("Enable", host.Callback("btnSendReceiveDisable", "getLabel"));
+
+        string shown = null;
+        using (Answer(dialog =>
+        {
+            shown = dialog.GetType().Name;
+            Press(dialog, "OK");
+        }))
+            host.Click("btnAddFile");
+
+        Assert.Equal("MessageBoxForm", shown);
+        Assert.Equal("", mail.HTMLBody);
+    }
+
+    [Fact]
+    public void J12_an_exception_in_the_start_reaches_the_error_handler()
+    {
+        Assert.True(host.Load(null));
+        Assert.Contains("[ETC]Error:An error occurend in OnStartupComplete- Error -", trace.ToString());
     }
 }

@@ -22,7 +22,7 @@ namespace NetOffice
 namespace NetOffice.Tools
 {
     public enum RegistrySaveLocation { LocalMachine, CurrentUser }
-    public enum ext_ConnectMode { ext_cm_AfterStartup, ext_cm_Startup }
+    public enum ext_ConnectMode { ext_cm_Startup }
     public enum ErrorMethodKind { OnConnection, OnStartupComplete, GetCustomUI }
     public enum RegisterErrorMethodKind { Register }
 
