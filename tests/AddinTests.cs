@@ -32,7 +32,8 @@ public class AddinTests : IDisposable
         Environment.SetEnvironmentVariable("TALLANOR_STORE", store);
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Tallanor"))
             key.DeleteValue("OutlookSize", false);
-        SetAutoConvert("1");
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Tallanor\\OutlookPlugin"))
+            key.SetValue("autoconvert", "1");
         Trace.Listeners.Add(listener = new TextWriterTraceListener(trace));
     }
 
@@ -40,12 +41,6 @@ public class AddinTests : IDisposable
     {
         Trace.Listeners.Remove(listener);
         Directory.Delete(files, true);
-    }
-
-    static void SetAutoConvert(string value)
-    {
-        using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Tallanor\\OutlookPlugin"))
-            key.SetValue("autoconvert", value);
     }
 
     string File(string name, int size)
