@@ -21,7 +21,7 @@ namespace NetOffice
 
 namespace NetOffice.Tools
 {
-    public enum RegistrySaveLocation { LocalMachine, CurrentUser }
+    public enum RegistrySaveLocation { LocalMachine }
     public enum ext_ConnectMode { ext_cm_Startup }
     public enum ErrorMethodKind { OnConnection, OnStartupComplete, GetCustomUI }
     public enum RegisterErrorMethodKind { Register }
