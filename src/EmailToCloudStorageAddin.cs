@@ -116,7 +116,8 @@ namespace EmailToCloudStorage
             else
             {
                 Trace.WriteLine("[ETC]Application_ItemSendEvent, not cloud send:" + email.Subject + "," + email.DeferredDeliveryTime.ToString());
-                email.DeferredDeliveryTime = System.DateTime.Now.AddMinutes(-5);
+                if ((email.DeferredDeliveryTime - System.DateTime.Now).TotalDays > 10)
+                    email.DeferredDeliveryTime = System.DateTime.Now.AddMinutes(-5);
 
                 if (CheckAttachMents(email) == true)
                 {
@@ -205,12 +206,12 @@ namespace EmailToCloudStorage
                         OutlookApi.MailItem email = (OutlookApi.MailItem)a.Parent;
                         string Attachment = CreateFileAttachment(fileNames);
                         AddAttacheMent(email, Attachment);
+                        Cancel = true;
                     }
                     catch (System.Exception e)
                     {
                         Trace.WriteLine("[ETC]Add Attachment, excep:" + e.Message);
                     }
-                    Cancel = true;
                 }
             }
   
@@ -260,7 +261,7 @@ namespace EmailToCloudStorage
                         {
                             CheckEmailStatus(email);
                         }
-                        else
+                        else if (ts.TotalDays <= 0 || ts.TotalDays >= 1000)
                         {
                             Trace.WriteLine("[ETC]EmailHandleTimer_Elapsed, force send:" + email.Subject + "," + email.DeferredDeliveryTime.ToString());
                             email.Send();
@@ -594,9 +595,12 @@ namespace EmailToCloudStorage
                         if (selection != null)
                         {
                             Trace.WriteLine("[ETC]AddAttacheMent:try insert at  cursor, get sel");
-                            selection.GetType().InvokeMember("InsertAfter",
+                            string htmlFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".htm");
+                            File.WriteAllText(htmlFile, "<html><body><table><tr>" + AttachMent + "</tr></table></body></html>", Encoding.UTF8);
+                            selection.GetType().InvokeMember("InsertFile",
                             System.Reflection.BindingFlags.InvokeMethod,
-                            null, selection, new object[] { AttachMent });
+                            null, selection, new object[] { htmlFile });
+                            File.Delete(htmlFile);
                         }
                     }
 

@@ -290,6 +290,10 @@ public class AddinTests : IDisposable
         MailItem failed = host.NewMail("failed");
         AttachThroughCloud(failed, File("gone.txt", 10));
         System.IO.File.Delete(Path.Combine(files, "gone.txt"));
+        MailItem scheduled = host.NewMail("scheduled");
+        DateTime later = DateTime.Now.AddDays(1);
+        scheduled.DeferredDeliveryTime = later;
+        scheduled.Send();
         ready.Send();
         failed.Send();
 
@@ -302,6 +306,9 @@ public class AddinTests : IDisposable
         Assert.Equal(2, links.Count(l => l.StartsWith("http://cloud.example/download.dn?id=")));
         Assert.DoesNotContain("uploading:", ready.HTMLBody);
         Assert.Contains(failed, host.Folder(OlDefaultFolders.olFolderOutbox));
+        Assert.Contains(scheduled, host.Folder(OlDefaultFolders.olFolderOutbox));
+        Assert.Equal(later, scheduled.DeferredDeliveryTime);
+        Assert.DoesNotContain("force send:scheduled", trace.ToString());
     }
 
     [Fact]
