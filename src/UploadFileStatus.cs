@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace EmailToCloudStorage
 {
     internal enum UploadFileStatus
