@@ -84,7 +84,7 @@ namespace EmailToCloudStorage
         private void Addin_OnStartupComplete(ref Array custom)
         {
             Application.ItemSendEvent += new OutlookApi.Application_ItemSendEventHandler(Application_ItemSendEvent);
-            Application.ItemLoadEvent += new OutlookApi.Application_ItemLoadEventHandler(Application_NewMailEx);
+            Application.ItemLoadEvent += new OutlookApi.Application_ItemLoadEventHandler(Application_ItemLoadEvent);
          
              EmailHandleTimer.Start();
 
@@ -119,7 +119,7 @@ namespace EmailToCloudStorage
                 if ((email.DeferredDeliveryTime - System.DateTime.Now).TotalDays > 10)
                     email.DeferredDeliveryTime = System.DateTime.Now.AddMinutes(-5);
 
-                if (CheckAttachMents(email) == true)
+                if (CheckAttachments(email) == true)
                 {
                     email.DeferredDeliveryTime = System.DateTime.Now.AddSeconds(5);
 
@@ -131,14 +131,14 @@ namespace EmailToCloudStorage
             email = null;
         }
 
-        private bool CheckAttachMents(OutlookApi.MailItem emilitem)
+        private bool CheckAttachments(OutlookApi.MailItem email)
         {
            
             return false;
         }
 
 
-        public void Application_NewMailEx(NetOffice.COMObject Item)
+        public void Application_ItemLoadEvent(NetOffice.COMObject Item)
         {
 
             try
@@ -149,7 +149,7 @@ namespace EmailToCloudStorage
                 OutlookApi.MailItem mi = Item as OutlookApi.MailItem;
                 if (mi == null)
                     return;
-                mi.BeforeAttachmentAddEvent += new NetOffice.OutlookApi.MailItem_BeforeAttachmentAddEventHandler(Mail_BeforeAttachementAdd);
+                mi.BeforeAttachmentAddEvent += new NetOffice.OutlookApi.MailItem_BeforeAttachmentAddEventHandler(Mail_BeforeAttachmentAdd);
                 return;
             }
             catch (Exception excep)
@@ -159,7 +159,7 @@ namespace EmailToCloudStorage
 
         }
 
-        public void Mail_BeforeAttachementAdd(OutlookApi.Attachment a, ref bool Cancel)
+        public void Mail_BeforeAttachmentAdd(OutlookApi.Attachment a, ref bool Cancel)
         {
             Trace.WriteLine("[ETC]Add Attachment");
 
@@ -205,7 +205,7 @@ namespace EmailToCloudStorage
 
                         OutlookApi.MailItem email = (OutlookApi.MailItem)a.Parent;
                         string Attachment = CreateFileAttachment(fileNames);
-                        AddAttacheMent(email, Attachment);
+                        AddAttachment(email, Attachment);
                         Cancel = true;
                     }
                     catch (System.Exception e)
@@ -577,7 +577,7 @@ namespace EmailToCloudStorage
         }
 
 
-        public void AddAttacheMent(OutlookApi.MailItem email, string AttachMent)
+        public void AddAttachment(OutlookApi.MailItem email, string attachment)
         {
             string signature = email.HTMLBody;
             OutlookApi._Inspector curInspector = Application.ActiveInspector();
@@ -585,18 +585,18 @@ namespace EmailToCloudStorage
             {
                 if (curInspector.IsWordMail() && (curInspector.EditorType == OlEditorType.olEditorWord) && curInspector.WordEditor != null)
                 {
-                    Trace.WriteLine("[ETC]AddAttacheMent:try insert at  cursor");
+                    Trace.WriteLine("[ETC]AddAttachment:try insert at  cursor");
                     object word = GetPropValue(curInspector.WordEditor, "Application");
 
                     if (word != null)
                     {
-                        Trace.WriteLine("[ETC]AddAttacheMent:try insert at  cursor, get app");
+                        Trace.WriteLine("[ETC]AddAttachment:try insert at  cursor, get app");
                         object selection = GetPropValue(word, "Selection");
                         if (selection != null)
                         {
-                            Trace.WriteLine("[ETC]AddAttacheMent:try insert at  cursor, get sel");
+                            Trace.WriteLine("[ETC]AddAttachment:try insert at  cursor, get sel");
                             string htmlFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".htm");
-                            File.WriteAllText(htmlFile, "<html><body><table><tr>" + AttachMent + "</tr></table></body></html>", Encoding.UTF8);
+                            File.WriteAllText(htmlFile, "<html><body><table><tr>" + attachment + "</tr></table></body></html>", Encoding.UTF8);
                             selection.GetType().InvokeMember("InsertFile",
                             System.Reflection.BindingFlags.InvokeMethod,
                             null, selection, new object[] { htmlFile });
@@ -609,7 +609,7 @@ namespace EmailToCloudStorage
             }
             catch (System.Exception excep)
             {
-                Trace.WriteLine("[ETC]AddAttacheMent:try insert at  cursor, exce:" + excep.Message);
+                Trace.WriteLine("[ETC]AddAttachment:try insert at  cursor, exce:" + excep.Message);
             }
 
             if (signature.Contains("<tr id='attch'>") == false)
@@ -624,12 +624,12 @@ namespace EmailToCloudStorage
                 }
             }
 
-            signature = signature.Replace("<tr id='attch'>", "<tr id='attch'>" + AttachMent);
+            signature = signature.Replace("<tr id='attch'>", "<tr id='attch'>" + attachment);
 
 
             email.HTMLBody = signature;
 
-            Trace.WriteLine("[ETC]AddAttacheMent:" + email.BodyFormat + "," + signature);
+            Trace.WriteLine("[ETC]AddAttachment:" + email.BodyFormat + "," + signature);
 
         }
 
@@ -647,7 +647,7 @@ namespace EmailToCloudStorage
 
             Attachment += "</td></tr></table></div>";
             Attachment += "</td></tr></table></td>";
-            AddAttacheMent(email, Attachment);
+            AddAttachment(email, Attachment);
         }
 
         protected void InsertRequestLink()
@@ -704,7 +704,7 @@ namespace EmailToCloudStorage
 
                 OutlookApi.MailItem email = (OutlookApi.MailItem)Application.ActiveInspector().CurrentItem;
                 string Attachment = CreateFileAttachment(fileNames);
-                AddAttacheMent(email, Attachment);
+                AddAttachment(email, Attachment);
                 break;
 
                 case "btnAddFolder":
@@ -723,7 +723,7 @@ namespace EmailToCloudStorage
 
                     OutlookApi.MailItem m = (OutlookApi.MailItem)Application.ActiveInspector().CurrentItem;
                     string folderAttachment = CreateFolderAttachment(folderNames);
-                    AddAttacheMent(m, folderAttachment);
+                    AddAttachment(m, folderAttachment);
                     Trace.WriteLine("[ETC]btnAddFile:" + m.BodyFormat + "," + m.Body);
                 }
 
