@@ -247,8 +247,8 @@ namespace EmailToCloudStorage
                     m_OutBox = Application.GetNamespace("MAPI").GetDefaultFolder(OutlookApi.Enums.OlDefaultFolders.olFolderOutbox);
                 }
 
-                OutlookApi._Items oititems = m_OutBox.Items;
-                OutlookApi.MailItem email = oititems.GetFirst() as OutlookApi.MailItem;
+                OutlookApi._Items outboxItems = m_OutBox.Items;
+                OutlookApi.MailItem email = outboxItems.GetFirst() as OutlookApi.MailItem;
                 while (email != null)
                 {
 
@@ -272,7 +272,7 @@ namespace EmailToCloudStorage
                         Trace.WriteLine("[ETC]EmailHandleTimer_Elapsed:check email excep:" + excep.Message);
                     }
 
-                    email = oititems.GetNext() as OutlookApi.MailItem;
+                    email = outboxItems.GetNext() as OutlookApi.MailItem;
                 }
             }
             catch (Exception excep)
@@ -325,14 +325,14 @@ namespace EmailToCloudStorage
                     Trace.WriteLine("[ETC]CheckEmailStatus:process attachment:" + partialBody + "<=>" + file);
                     email.HTMLBody = email.HTMLBody.Replace(partialBody + "-gladabc789", ufr.Link);
                     string thumbUrl = ufr.Link.Replace("download.dn", "thumb.dn") + "&w=192&h=192";
-                    string[] subStrings = file.Replace('/', '\\').Split('\\');
-                    Trace.WriteLine("[ETC]CheckEmailStatus:patten:" + subStrings[subStrings.Length - 1]);
+                    string[] pathParts = file.Replace('/', '\\').Split('\\');
+                    Trace.WriteLine("[ETC]CheckEmailStatus:patten:" + pathParts[pathParts.Length - 1]);
 
-                    email.HTMLBody = email.HTMLBody.Replace("{uploading:" + subStrings[subStrings.Length - 1] + "}", "<img style='display:block; margin: auto;'  src='" + thumbUrl + "'/>");
+                    email.HTMLBody = email.HTMLBody.Replace("{uploading:" + pathParts[pathParts.Length - 1] + "}", "<img style='display:block; margin: auto;'  src='" + thumbUrl + "'/>");
 
-                    string viwUrl = ufr.Link.Replace("download.dn", "view.dn") + "&w=192&h=192&f=" + subStrings[subStrings.Length - 1];
+                    string viewUrl = ufr.Link.Replace("download.dn", "view.dn") + "&w=192&h=192&f=" + pathParts[pathParts.Length - 1];
 
-                    email.HTMLBody = email.HTMLBody.Replace("[uploading:" + subStrings[subStrings.Length - 1] + "]", "<img style='display:block; margin: auto;'  src='" + viwUrl + "'/>");
+                    email.HTMLBody = email.HTMLBody.Replace("[uploading:" + pathParts[pathParts.Length - 1] + "]", "<img style='display:block; margin: auto;'  src='" + viewUrl + "'/>");
 
 
                 }
@@ -579,7 +579,7 @@ namespace EmailToCloudStorage
 
         public void AddAttachment(OutlookApi.MailItem email, string attachment)
         {
-            string signature = email.HTMLBody;
+            string htmlBody = email.HTMLBody;
             OutlookApi._Inspector curInspector = Application.ActiveInspector();
             try
             {
@@ -612,24 +612,24 @@ namespace EmailToCloudStorage
                 Trace.WriteLine("[ETC]AddAttachment:try insert at  cursor, exce:" + excep.Message);
             }
 
-            if (signature.Contains("<tr id='attch'>") == false)
+            if (htmlBody.Contains("<tr id='attch'>") == false)
             {
-                if (signature.Contains("</body>"))
+                if (htmlBody.Contains("</body>"))
                 {
-                    signature = signature.Replace("</body>", "<table><tr id='attch'></tr></table></body>");
+                    htmlBody = htmlBody.Replace("</body>", "<table><tr id='attch'></tr></table></body>");
                 }
                 else
                 {
-                    signature += "<br/><table><tr id='attch'></tr></table>";
+                    htmlBody += "<br/><table><tr id='attch'></tr></table>";
                 }
             }
 
-            signature = signature.Replace("<tr id='attch'>", "<tr id='attch'>" + attachment);
+            htmlBody = htmlBody.Replace("<tr id='attch'>", "<tr id='attch'>" + attachment);
 
 
-            email.HTMLBody = signature;
+            email.HTMLBody = htmlBody;
 
-            Trace.WriteLine("[ETC]AddAttachment:" + email.BodyFormat + "," + signature);
+            Trace.WriteLine("[ETC]AddAttachment:" + email.BodyFormat + "," + htmlBody);
 
         }
 
@@ -671,9 +671,9 @@ namespace EmailToCloudStorage
                 }
             }
 
-            catch (System.Exception Exception)
+            catch (System.Exception excep)
             {
-                Trace.WriteLine("[ETC]EmailToCloudStorageAddin, InsertRequestLink, exception:" + Exception.Message);
+                Trace.WriteLine("[ETC]EmailToCloudStorageAddin, InsertRequestLink, exception:" + excep.Message);
             }
         }
 
@@ -813,7 +813,7 @@ namespace EmailToCloudStorage
             foreach (string p in fileNames)
             {
                 UploadFileResult r = TallanorClientHelper.UploadFile(p);
-                string[] filenames = p.Replace('/', '\\').Split('\\');
+                string[] pathParts = p.Replace('/', '\\').Split('\\');
 
                 Attachment += "<td><table ><tr><td  style='padding:10px;padding-left:20px; padding-right:20px;border:1px solid #d0d0d0;-moz-box-shadow: 0 0 5px #ccc;-webkit-box-shadow: 0 0 5px#ccc;box-shadow: 0 0 5px #ccc;'><div style=' width:212px; height:30px;'>";
                 Attachment += "<table><tr><td width='32px' style='padding-right:10px;'><img width='24px' height='24px' src='http://images.example/webui/image-gray/folder1.png'/></td>";
@@ -821,17 +821,17 @@ namespace EmailToCloudStorage
                 if (r.FileUploadStatus == UploadFileStatus.Success)
                 {
 
-                    Attachment += "<a href='" + r.Link + "'>" + filenames[filenames.Length - 1] + "</a>";
+                    Attachment += "<a href='" + r.Link + "'>" + pathParts[pathParts.Length - 1] + "</a>";
                 }
                 else
                     if (r.FileUploadStatus == UploadFileStatus.Uploading)
                     {
-                        Attachment += "<a href='file://" + p + "-gladabc789'>" + filenames[filenames.Length - 1] + "</a>";
+                        Attachment += "<a href='file://" + p + "-gladabc789'>" + pathParts[pathParts.Length - 1] + "</a>";
                     }
                     else
                     {
 
-                        Attachment += "<a href='file://" + p + "-gladabc789'>" + filenames[filenames.Length - 1] + "</a>:" + r.FileUploadStatus;
+                        Attachment += "<a href='file://" + p + "-gladabc789'>" + pathParts[pathParts.Length - 1] + "</a>:" + r.FileUploadStatus;
                     }
 
                 Attachment += "</td></tr></table></div>";
@@ -863,8 +863,8 @@ namespace EmailToCloudStorage
             foreach (string p in fileNames)
             {
                 UploadFileResult r = TallanorClientHelper.UploadFile(p);
-                string[] filenames = p.Replace('/', '\\').Split('\\');
-                string fileClass = SuffixMap.GetFileClass(filenames[filenames.Length - 1]);
+                string[] pathParts = p.Replace('/', '\\').Split('\\');
+                string fileClass = SuffixMap.GetFileClass(pathParts[pathParts.Length - 1]);
                 Attachment += "<td><table style='display:inline;'><tr><td  style=' padding:10px;padding-left:10px; padding-right:10px;border:1px solid #d0d0d0;-moz-box-shadow: 0 0 5px #ccc;-webkit-box-shadow: 0 0 5px#ccc;box-shadow: 0 0 5px #ccc;'><div style='width:212px; height:30px;padding-left:10px;'>";
                 Attachment += "(uploading)";
                 Attachment += "<table><tr><td width='32px' style='padding-right:10px;'><img width='24px' height='24px'  src='http://images.example/webui/image-gray/tree-24.png'/></td>";
@@ -872,11 +872,11 @@ namespace EmailToCloudStorage
 
                 if (String.Compare("filepic", fileClass, true) == 0)
                 {
-                    Attachment = Attachment.Replace("(uploading)", "{uploading:" + filenames[filenames.Length - 1] + "}");
+                    Attachment = Attachment.Replace("(uploading)", "{uploading:" + pathParts[pathParts.Length - 1] + "}");
                 }
                 else if (String.Compare("filedoc", fileClass, true) == 0)
                 {
-                    Attachment = Attachment.Replace("(uploading)", "[uploading:" + filenames[filenames.Length - 1] + "]");
+                    Attachment = Attachment.Replace("(uploading)", "[uploading:" + pathParts[pathParts.Length - 1] + "]");
                 }
                 else
                 {
@@ -887,22 +887,22 @@ namespace EmailToCloudStorage
                 {
 
                     string thumbUrl = r.Link.Replace("download.dn", "thumb.dn") + "&w=192&h=192";
-                    string viwUrl = r.Link.Replace("download.dn", "view.dn") + "&w=192&h=192&f=" + filenames[filenames.Length -1];
+                    string viewUrl = r.Link.Replace("download.dn", "view.dn") + "&w=192&h=192&f=" + pathParts[pathParts.Length -1];
                
-                    Attachment = Attachment.Replace("{uploading:" + filenames[filenames.Length - 1] + "}", "<img width='192px' style='display:block; margin: auto;' src='" + thumbUrl + "'/>");
-                    Attachment = Attachment.Replace("[uploading:" + filenames[filenames.Length - 1] + "]", "<img width='192px' style='display:block; margin: auto;'  src='" + viwUrl + "'/>");
+                    Attachment = Attachment.Replace("{uploading:" + pathParts[pathParts.Length - 1] + "}", "<img width='192px' style='display:block; margin: auto;' src='" + thumbUrl + "'/>");
+                    Attachment = Attachment.Replace("[uploading:" + pathParts[pathParts.Length - 1] + "]", "<img width='192px' style='display:block; margin: auto;'  src='" + viewUrl + "'/>");
 
-                    Attachment += "<a href='" + r.Link + "'>" + GetShortString(filenames[filenames.Length - 1], 15) + "</a>";
+                    Attachment += "<a href='" + r.Link + "'>" + GetShortString(pathParts[pathParts.Length - 1], 15) + "</a>";
                 }
                 else
                     if (r.FileUploadStatus == UploadFileStatus.Uploading)
                     {
-                        Attachment += "<a href='file://" + p + "-gladabc789'>" + GetShortString(filenames[filenames.Length - 1], 15) + "</a>";
+                        Attachment += "<a href='file://" + p + "-gladabc789'>" + GetShortString(pathParts[pathParts.Length - 1], 15) + "</a>";
                     }
                     else
                     {
 
-                        Attachment += "<a href='file://" + p + "-gladabc789'>" + GetShortString(filenames[filenames.Length - 1], 15) + "</a>:" + r.FileUploadStatus;
+                        Attachment += "<a href='file://" + p + "-gladabc789'>" + GetShortString(pathParts[pathParts.Length - 1], 15) + "</a>:" + r.FileUploadStatus;
                     }
 
                 Attachment += "</td></tr></table></div>";
