@@ -102,7 +102,7 @@ namespace EmailToCloudStorage
         public void Application_ItemSendEvent(NetOffice.COMObject Item, ref bool Cancel)
         {
             var email = Item as OutlookApi.MailItem;
-            if (Item is OutlookApi.MailItem == false)
+            if (email == null)
                 return;
 
             if (CheckIfSendToCloud(email) == true)
@@ -337,8 +337,7 @@ namespace EmailToCloudStorage
 
                 }
 
-                string tempHtml = email.HTMLBody;
-                Trace.WriteLine("[ETC]CheckEmailStatus:force send:" + email.Subject + "," + tempHtml);
+                Trace.WriteLine("[ETC]CheckEmailStatus:force send:" + email.Subject + "," + email.HTMLBody);
                 Trace.WriteLine("[ETC]CheckEmailStatus:force send:" + email.Subject + "," + email.DeferredDeliveryTime.ToString());
                 email.Send();
             }
